@@ -1,4 +1,3 @@
-using System;
 
 namespace System.Runtime.CompilerServices
 {
