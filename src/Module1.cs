@@ -985,12 +985,14 @@ internal partial class Module1
     {
         try
         {
-            byte[] pInputBytes = new byte[*nOutputLen];
+            byte[] pInputBytes = new byte[nInputLen];
             System.Runtime.InteropServices.Marshal.Copy(new IntPtr(pInput), pInputBytes, 0, nInputLen);
             MemoryStream pMemoryStream = new MemoryStream(pInputBytes);
             GZipStream pStream = new GZipStream(pMemoryStream, CompressionMode.Decompress);
-            pInputBytes = new byte[pInputBytes.Length];
-            int num = pStream.Read(pInputBytes, 0, pInputBytes.Length);
+            MemoryStream pOutputStream = new MemoryStream();
+            pStream.CopyTo(pOutputStream);
+            pInputBytes = pOutputStream.ToArray();
+            int num = pInputBytes.Length;
             int s = *nOutputLen;
             int nCopyBytes;
             if (s >= num)

@@ -28,7 +28,7 @@ public unsafe class GzipTests
     }
 
     [Fact]
-    public void DecompressRestoresTheBufferAndRefusesATooSmallOne()
+    public void DecompressRestoresTheBufferAndReportsTheFullLengthIntoASmallBuffer()
     {
         MemoryStream packedStream = new MemoryStream();
         using (GZipStream gzip = new GZipStream(packedStream, CompressionMode.Compress))
@@ -43,8 +43,10 @@ public unsafe class GzipTests
         fixed (byte* pPacked = packed, pRestored = restored, pSmall = small)
         {
             Assert.Equal(0, Module1.GzipDecompress(pPacked, packed.Length, pRestored, &restoredLength));
-            Assert.Equal(-1, Module1.GzipDecompress(pPacked, packed.Length, pSmall, &smallLength));
+            Assert.Equal(0, Module1.GzipDecompress(pPacked, packed.Length, pSmall, &smallLength));
         }
         Assert.Equal(Log, restored.Take(restoredLength));
+        Assert.Equal(Log.Length, smallLength);
+        Assert.Equal(Log.Take(small.Length), small);
     }
 }
