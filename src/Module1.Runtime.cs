@@ -14,7 +14,7 @@ internal partial class Module1
 
     internal static bool NativeRuntimeStarted;
 
-    internal static bool ModuleFlag;
+    internal static bool ModuleInitialized;
 
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 
@@ -49,7 +49,7 @@ internal partial class Module1
         _initatexit_app_domain();
         RegisterUnloadEvents(m);
         ExitRegistered = 1;
-        ModuleFlag = true;
+        ModuleInitialized = true;
     }
 
     internal static void RunDefaultDomainInitialization()
@@ -141,24 +141,24 @@ internal partial class Module1
         ExitCallbackHandler(null);
     }
 
-    internal static unsafe void StoreValueHandle(object value)
+    internal static unsafe void StoreValueLockHandle(object value)
     {
-        ValueTypeHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+        ValueLockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
     internal static unsafe object GetValueLockObject()
     {
-        if (ValueTypeHandle != null)
+        if (ValueLockHandle != null)
         {
-            return GCHandle.FromIntPtr(new IntPtr(ValueTypeHandle)).Target;
+            return GCHandle.FromIntPtr(new IntPtr(ValueLockHandle)).Target;
         }
         return null;
     }
 
     internal static unsafe void ClearValueLockObject()
     {
-        GCHandle.FromIntPtr(new IntPtr(ValueTypeHandle)).Free();
-        ValueTypeHandle = null;
+        GCHandle.FromIntPtr(new IntPtr(ValueLockHandle)).Free();
+        ValueLockHandle = null;
     }
 
     internal static unsafe void ConstructAtlStringManager()

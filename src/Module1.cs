@@ -44,7 +44,7 @@ internal partial class Module1
     internal static unsafe void* __onexitend_app_domain;
 
     [FixedAddressValueType]
-    internal static unsafe void* ValueTypeHandle;
+    internal static unsafe void* ValueLockHandle;
 
     [FixedAddressValueType]
     internal static int LockDepth;
@@ -1167,12 +1167,12 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsModuleFlagSet()
+    internal static bool IsModuleInitialized()
     {
-        return ModuleFlag;
+        return ModuleInitialized;
     }
 
-    internal static void ResetNc()
+    internal static void ResetExitRegistered()
     {
         ExitRegistered = 0;
     }
@@ -1246,7 +1246,7 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [PrePrepareMethod]
     [SecurityCritical]
-    internal static void OnModuleUnloading(object A_0, EventArgs A_1)
+    internal static void OnModuleUnloading(object sender, EventArgs e)
     {
         if (ExitRegistered != 0)
         {
@@ -1347,11 +1347,11 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe ValueType GetValueTypeHandle()
+    internal static unsafe ValueType GetValueLockHandle()
     {
-        if (ValueTypeHandle != null)
+        if (ValueLockHandle != null)
         {
-            IntPtr p = new IntPtr(ValueTypeHandle);
+            IntPtr p = new IntPtr(ValueLockHandle);
             return (ValueType)GCHandle.FromIntPtr(p);
         }
         return null;
@@ -1359,16 +1359,16 @@ internal partial class Module1
 
     [SecurityCritical]
     [DebuggerStepThrough]
-    internal static unsafe void SetValueTypeHandle(object value)
+    internal static unsafe void SetValueLockHandle(object value)
     {
-        ValueTypeHandle = null;
-        StoreValueHandle(value);
+        ValueLockHandle = null;
+        StoreValueLockHandle(value);
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool HasValueTypeHandle()
+    internal static bool HasValueLockHandle()
     {
         int num;
         if (GetValueLockObject() == null)
@@ -1386,9 +1386,9 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static void IncrementLockDepth()
     {
-        if (!HasValueTypeHandle())
+        if (!HasValueLockHandle())
         {
-            SetValueTypeHandle(new object());
+            SetValueLockHandle(new object());
             LockDepth = 0;
         }
         LockDepth = LockDepth + 1;
@@ -1425,7 +1425,7 @@ internal partial class Module1
     internal static bool TryEnterValueLock()
     {
         bool result = false;
-        if (HasValueTypeHandle())
+        if (HasValueLockHandle())
         {
             EnterValueLock();
             result = true;
@@ -1439,7 +1439,7 @@ internal partial class Module1
     internal static bool TryExitValueLock()
     {
         bool result = false;
-        if (HasValueTypeHandle())
+        if (HasValueLockHandle())
         {
             ExitValueLock();
             result = true;
@@ -1453,7 +1453,7 @@ internal partial class Module1
     internal static bool TryEnterLockDepth()
     {
         IncrementLockDepth();
-        return HasValueTypeHandle();
+        return HasValueLockHandle();
     }
 
     [DebuggerStepThrough]

@@ -17,7 +17,7 @@ public unsafe class ModuleRuntimeTests
     {
         StateAtLoad = new object[]
         {
-            Module1.ActiveModuleCount, Module1.ExitRegistered, Module1.IsModuleFlagSet(), Module1.ExitListSize,
+            Module1.ActiveModuleCount, Module1.ExitRegistered, Module1.IsModuleInitialized(), Module1.ExitListSize,
             Module1.__exit_list_size_app_domain, Module1.AtlStringManager != null, Module1.IsNativeStartupActive(), Module1.LockDepth,
         };
     }
@@ -69,7 +69,7 @@ public unsafe class ModuleRuntimeTests
     {
         try
         {
-            Module1.ResetNc();
+            Module1.ResetExitRegistered();
             Unload();
             Assert.Equal(1, Module1.ActiveModuleCount);
             Module1.ExitRegistered = 1;
@@ -78,7 +78,7 @@ public unsafe class ModuleRuntimeTests
             Assert.Equal(0, Module1.ActiveModuleCount);
             Assert.Equal(0uL, Module1.ExitListSize);
             Assert.True(Module1.AtlStringManager == null);
-            Assert.False(Module1.HasValueTypeHandle());
+            Assert.False(Module1.HasValueLockHandle());
         }
         finally
         {
