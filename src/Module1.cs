@@ -635,7 +635,7 @@ internal partial class Module1
 
     internal static unsafe CAtlException* CreateAtlException(CAtlException* m, int hr)
     {
-        *(int*)m = hr;
+        m->m_hr = hr;
         return m;
     }
 
@@ -667,7 +667,7 @@ internal partial class Module1
 
     internal static unsafe void* GetStaticInitializerAddress(ATLImplementationDetails.CAtlStringMgrStaticInitializer* m)
     {
-        return (void*)m;
+        return m;
     }
 
     internal static unsafe void InitializeAtlStringManager()
@@ -684,7 +684,7 @@ internal partial class Module1
     {
         if (pBuff != pszFixedBuffer)
         {
-            free((void*)pBuff);
+            free(pBuff);
         }
     }
 
@@ -718,7 +718,7 @@ internal partial class Module1
 
     internal static unsafe ATLSTRINGRESOURCEIMAGE* FindStringResourceImage(HINSTANCE__* hInstance, uint id)
     {
-        HRSRC__* p = FindResourceW(hInstance, (char*)((ulong)(uint)(ushort)((id >> 4) + 1U)), (char*)6L);
+        HRSRC__* p = FindResourceW(hInstance, (char*)(ushort)((id >> 4) + 1U), (char*)6L);
         if (p == null)
         {
             return null;
@@ -1133,8 +1133,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool __scrt_is_safe_for_managed_code()
     {
-        uint num = __scrt_native_dllmain_reason;
-        switch (num)
+        switch (__scrt_native_dllmain_reason)
         {
         case 0u:
         case 1u:
@@ -1154,16 +1153,7 @@ internal partial class Module1
     [SecuritySafeCritical]
     internal static bool IsNativeStartupActive()
     {
-        int num;
-        if ((HasPerProcessState() && !PerProcessInitialized) || (HasNativeState() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized))
-        {
-            num = 1;
-        }
-        else
-        {
-            num = 0;
-        }
-        return (byte)num != 0;
+        return (HasPerProcessState() && !PerProcessInitialized) || (HasNativeState() && !NativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -1269,7 +1259,7 @@ internal partial class Module1
     {
         try
         {
-            bool flag = (byte)((Interlocked.Decrement(ref ActiveModuleCount) == 0) ? 1 : 0) != 0;
+            bool flag = Interlocked.Decrement(ref ActiveModuleCount) == 0;
             RunAppExitCallback();
             if (flag)
             {
@@ -1370,16 +1360,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasValueLockHandle()
     {
-        int num;
-        if (GetValueLockObject() == null)
-        {
-            num = 0;
-        }
-        else
-        {
-            num = 1;
-        }
-        return (byte)num != 0;
+        return GetValueLockObject() != null;
     }
 
     [SecurityCritical]
@@ -1398,7 +1379,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static void DecrementLockDepth()
     {
-        LockDepth = LockDepth + -1;
+        LockDepth = LockDepth - 1;
         if (LockDepth == 0)
         {
             ClearValueLockObject();
@@ -1467,12 +1448,11 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal static unsafe int _initatexit_m()
     {
-        bool flag = true;
         int result = 0;
-        if (TryEnterLockDepth() == flag)
+        if (TryEnterLockDepth())
         {
             IntPtr pvMem = System.Runtime.InteropServices.Marshal.AllocHGlobal(256);
-            ExitListBegin = (delegate*<void>*)EncodePointer(pvMem.ToPointer());
+            ExitListBegin = EncodePointer(pvMem.ToPointer());
             ExitListEnd = ExitListBegin;
             ExitListSize = 32uL;
             result = 1;
@@ -1484,11 +1464,10 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (TryEnterLockDepth() == flag)
+        if (TryEnterLockDepth())
         {
             IntPtr pvMem = System.Runtime.InteropServices.Marshal.AllocHGlobal(256);
-            __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(pvMem.ToPointer());
+            __onexitbegin_app_domain = EncodePointer(pvMem.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32uL;
         }
