@@ -641,18 +641,18 @@ internal partial class Module1
 
     internal static void ThrowLastError()
     {
-        uint p = GetLastError();
+        uint error = GetLastError();
 
-        uint p1;
-        if ((int)p <= 0)
+        uint hr;
+        if ((int)error <= 0)
         {
-            p1 = p;
+            hr = error;
         }
         else
         {
-            p1 = (p & 65535U) | 2147942400U;
+            hr = (error & 65535U) | 2147942400U;
         }
-        ThrowAtlException((int)p1);
+        ThrowAtlException((int)hr);
     }
 
     internal static unsafe void RegisterAtlExit()
@@ -718,12 +718,12 @@ internal partial class Module1
 
     internal static unsafe ATLSTRINGRESOURCEIMAGE* FindStringResourceImage(HINSTANCE__* hInstance, uint id)
     {
-        HRSRC__* p = FindResourceW(hInstance, (char*)(ushort)((id >> 4) + 1U), (char*)6L);
-        if (p == null)
+        HRSRC__* hResource = FindResourceW(hInstance, (char*)(ushort)((id >> 4) + 1U), (char*)6L);
+        if (hResource == null)
         {
             return null;
         }
-        return GetStringResourceImage(hInstance, p, id);
+        return GetStringResourceImage(hInstance, hResource, id);
     }
 
     internal static unsafe DbFracManager* CopyFracManager(DbFracManager* m, DbFracManager* A_0)
@@ -948,8 +948,8 @@ internal partial class Module1
 
     internal static unsafe int GzipCompress(byte* pInput, int nInputLen, byte* pOutput, int* nOutputLen)
     {
-        int r;
-        int s;
+        int nBufferLen;
+        int nCompressedLen;
         try
         {
             byte[] pInputBytes = new byte[nInputLen];
@@ -958,20 +958,20 @@ internal partial class Module1
             GZipStream pStream = new GZipStream(pMemoryStream, CompressionMode.Compress);
             pStream.Write(pInputBytes, 0, pInputBytes.Length);
             pStream.Close();
-            byte[] poutputBytes = pMemoryStream.ToArray();
-            s = poutputBytes.Length;
-            r = *nOutputLen;
+            byte[] pOutputBytes = pMemoryStream.ToArray();
+            nCompressedLen = pOutputBytes.Length;
+            nBufferLen = *nOutputLen;
             int nCopyBytes;
-            if (r >= s)
+            if (nBufferLen >= nCompressedLen)
             {
-                nCopyBytes = s;
+                nCopyBytes = nCompressedLen;
             }
             else
             {
-                nCopyBytes = r;
+                nCopyBytes = nBufferLen;
             }
-            System.Runtime.InteropServices.Marshal.Copy(poutputBytes, 0, new IntPtr(pOutput), nCopyBytes);
-            *nOutputLen = poutputBytes.Length;
+            System.Runtime.InteropServices.Marshal.Copy(pOutputBytes, 0, new IntPtr(pOutput), nCopyBytes);
+            *nOutputLen = pOutputBytes.Length;
             pMemoryStream.Close();
         }
         catch (Exception)
@@ -991,20 +991,20 @@ internal partial class Module1
             GZipStream pStream = new GZipStream(pMemoryStream, CompressionMode.Decompress);
             MemoryStream pOutputStream = new MemoryStream();
             pStream.CopyTo(pOutputStream);
-            pInputBytes = pOutputStream.ToArray();
-            int num = pInputBytes.Length;
-            int s = *nOutputLen;
+            byte[] pOutputBytes = pOutputStream.ToArray();
+            int nDecompressedLen = pOutputBytes.Length;
+            int nBufferLen = *nOutputLen;
             int nCopyBytes;
-            if (s >= num)
+            if (nBufferLen >= nDecompressedLen)
             {
-                nCopyBytes = num;
+                nCopyBytes = nDecompressedLen;
             }
             else
             {
-                nCopyBytes = s;
+                nCopyBytes = nBufferLen;
             }
-            System.Runtime.InteropServices.Marshal.Copy(pInputBytes, 0, new IntPtr(pOutput), nCopyBytes);
-            *nOutputLen = num;
+            System.Runtime.InteropServices.Marshal.Copy(pOutputBytes, 0, new IntPtr(pOutput), nCopyBytes);
+            *nOutputLen = nDecompressedLen;
             pStream.Close();
             pMemoryStream.Close();
         }
@@ -1242,9 +1242,9 @@ internal partial class Module1
         {
             if (Interlocked.Exchange(ref ExitHandled, 1) == 0)
             {
-                bool flag = Interlocked.Decrement(ref ActiveModuleCount) == 0;
+                bool isLastModule = Interlocked.Decrement(ref ActiveModuleCount) == 0;
                 RunAppExitCallback();
-                if (flag)
+                if (isLastModule)
                 {
                     ReleaseLastModule();
                 }
@@ -1259,9 +1259,9 @@ internal partial class Module1
     {
         try
         {
-            bool flag = Interlocked.Decrement(ref ActiveModuleCount) == 0;
+            bool isLastModule = Interlocked.Decrement(ref ActiveModuleCount) == 0;
             RunAppExitCallback();
-            if (flag)
+            if (isLastModule)
             {
                 ReleaseLastModule();
             }
@@ -1290,7 +1290,7 @@ internal partial class Module1
     [SecurityCritical]
     internal static unsafe void LoadModuleSafely(LanguageSupport* m)
     {
-        bool flag = false;
+        bool isCounted = false;
         PrepareConstrainedRegions();
         try
         {
@@ -1302,13 +1302,13 @@ internal partial class Module1
             finally
             {
                 Interlocked.Increment(ref ActiveModuleCount);
-                flag = true;
+                isCounted = true;
             }
             InitializeModule(m);
         }
         catch (System.Exception ex)
         {
-            if (flag)
+            if (isCounted)
             {
                 HandleLoadFailure(m, ex);
             }
